@@ -9,7 +9,8 @@ using onlineUpgrade;
 using Xunit;
 
 // The jobs of the upgrade check, run as a host runs them against the update server stand-in,
-// started with tests/data.sql and tests/patches. Under the test host, Application.ProductVersion is 1.0.
+// started with tests/data.sql and tests/patches. The test host has no entry assembly, so under Mono
+// Application.ProductVersion is the library's own version: 1.0.
 public class OnlineUpgradeTests
 {
     const string Start = "Start connecting to the online upgrade server.You may continue using the software until we inform you.";
