@@ -13,6 +13,7 @@ const int port = 8380;
 string dataFile = args.Length > 0 ? args[0] : "stubs/data.sql";
 string patchDir = args.Length > 1 ? args[1] : "stubs/patches";
 byte[] collation = { 9, 4, 0xD0, 0, 0x34 }; // SQL_Latin1_General_CP1_CI_AS
+const string serverName = "stand-in";
 
 var db = new SqliteConnection("Data Source=:memory:");
 db.Open();
@@ -93,15 +94,14 @@ void ServeTds(NetworkStream s)
             w.Write(new byte[] { 0, 0, 11, 0, 6, 1, 0, 17, 0, 1, 0xFF, 11, 0, 0, 0, 0, 0, 2 });
         else if (header[0] == 0x10) // login: LOGINACK for TDS 7.4, the SQL collation, DONE
         {
-            string name = "stand-in";
-            w.Write((byte)0xAD); w.Write((ushort)(10 + name.Length * 2)); w.Write((byte)1);
-            w.Write(new byte[] { 0x74, 0, 0, 4 }); w.Write((byte)name.Length); w.Write(name.ToCharArray());
+            w.Write((byte)0xAD); w.Write((ushort)(10 + serverName.Length * 2)); w.Write((byte)1);
+            w.Write(new byte[] { 0x74, 0, 0, 4 }); w.Write((byte)serverName.Length); w.Write(serverName.ToCharArray());
             w.Write(new byte[] { 11, 0, 0, 0 });
             w.Write((byte)0xE3); w.Write((ushort)8); w.Write((byte)7); w.Write((byte)5); w.Write(collation); w.Write((byte)0);
             Done(w, 0, 0);
         }
         else if (header[0] == 3)
-            Rpc(message.ToArray(), reply, w);
+            Rpc(message.ToArray(), w);
         else
             throw new IOException("TDS packet type " + header[0] + " is not served");
 
@@ -124,7 +124,7 @@ void Done(BinaryWriter w, ushort status, long rows)
 }
 
 // sp_executesql: the statement, the declaration of its parameters, then the parameters, all nvarchar.
-void Rpc(byte[] message, MemoryStream reply, BinaryWriter w)
+void Rpc(byte[] message, BinaryWriter w)
 {
     var r = new BinaryReader(new MemoryStream(message), Encoding.Unicode);
     r.ReadBytes(r.ReadInt32() - 4); // ALL_HEADERS
@@ -174,12 +174,11 @@ void Rpc(byte[] message, MemoryStream reply, BinaryWriter w)
         }
         catch (SqliteException e)
         {
-            reply.SetLength(0);
-            string server = "stand-in";
-            w.Write((byte)0xAA); w.Write((ushort)(14 + 2 * (e.Message.Length + server.Length)));
+            w.BaseStream.SetLength(0);
+            w.Write((byte)0xAA); w.Write((ushort)(14 + 2 * (e.Message.Length + serverName.Length)));
             w.Write(50000); w.Write((byte)1); w.Write((byte)16);
             w.Write((ushort)e.Message.Length); w.Write(e.Message.ToCharArray());
-            w.Write((byte)server.Length); w.Write(server.ToCharArray()); w.Write((byte)0); w.Write(0);
+            w.Write((byte)serverName.Length); w.Write(serverName.ToCharArray()); w.Write((byte)0); w.Write(0);
             Done(w, 2, 0);
         }
     }
