@@ -84,8 +84,8 @@ namespace onlineUpgrade
 
 
         #region 辅助函数
-        //产品版本形式为1.2.3.45,返回前两段组成的数值，如1.2
-        private double getVersion(string version)
+        //产品版本形式为1.2.3.45,返回前两段组成的版本，如1.2
+        private Version getVersion(string version)
         {
             string version1;
             int index = version.IndexOf('.');
@@ -109,7 +109,7 @@ namespace onlineUpgrade
             {
                 version1 = version;
             }
-            return Convert.ToDouble(version1, CultureInfo.InvariantCulture);
+            return new Version(version1.IndexOf('.') < 0 ? version1 + ".0" : version1);
         }
 
         //返回产品去除后两位的字符版本，如1.0.45 变为1.0
@@ -228,7 +228,11 @@ namespace onlineUpgrade
             DataTable dt = ds.Tables["update"];
             if (dt.Rows.Count == 0)
                 return "null";
-            return dt.Rows[0][0].ToString();
+            string latestVersion = dt.Rows[0][0].ToString();
+            foreach (DataRow row in dt.Rows)
+                if (getVersion(row[0].ToString()) > getVersion(latestVersion))
+                    latestVersion = row[0].ToString();
+            return latestVersion;
         }
         private string downloadUpdatePatch()
         {
@@ -250,12 +254,14 @@ namespace onlineUpgrade
                 sda.Fill(ds, "prod");
 
                 DataTable dt = ds.Tables["prod"];
+                if (dt.Rows.Count == 0)//该产品在数据库中没有记录
+                    return "fail";
 
                 string currVersion = Application.ProductVersion.ToString();
-                double currVersionDouble = getVersion(currVersion);
-                double dbVersionDouble = getVersion(dt.Rows[0]["version"].ToString());
+                Version currVersionNumber = getVersion(currVersion);
+                Version dbVersionNumber = getVersion(dt.Rows[0]["version"].ToString());
 
-                if (dbVersionDouble > currVersionDouble)
+                if (dbVersionNumber > currVersionNumber)
                 {
                     string currFramework = getCurrFramework(getStrVersion(currVersion));
 
@@ -376,9 +382,9 @@ namespace onlineUpgrade
             {
                 MessageBox.Show(_mbxDownloadUpdatePatchFinished);
                 _runUpdate[0] = "true";
-                _mainForm.Close();
                 //切换到升级包目录
                 Directory.SetCurrentDirectory("../../update patch/");
+                _mainForm.Invoke(new MethodInvoker(_mainForm.Close));
             }
             else if (str == "fail")
             {

@@ -26,8 +26,8 @@ public class OnlineUpgradeTests
     }
 
     // Hosts the library in a main form, started two levels below a new "update patch" folder, and answers
-    // each message box with the next answer, else OK; ends when the library closes the main form or nothing
-    // has been shown for three seconds.
+    // each message box with the next answer, else OK (its first button if it lacks that one); ends when the
+    // library closes the main form or nothing has been shown for three seconds.
     static Outcome Check(string prodID, string lang = "EN", bool silent = false, string server = "http://127.0.0.1:8380", params string[] answers)
     {
         var outcome = new Outcome();
@@ -54,7 +54,7 @@ public class OnlineUpgradeTests
                 lastBox = DateTime.Now;
                 outcome.Boxes.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
                 string answer = answered.Count <= answers.Length ? answers[answered.Count - 1] : "OK";
-                box.BeginInvoke(new Action(() => box.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == answer).PerformClick()));
+                box.BeginInvoke(new Action(() => box.Controls.OfType<Button>().OrderBy(b => b.Text.Replace("&", "") != answer).First().PerformClick()));
             }
             else if ((DateTime.Now - lastBox).TotalSeconds > 3 && !closing)
             {
@@ -96,6 +96,7 @@ public class OnlineUpgradeTests
         Assert.Equal("true", outcome.RunUpdate[0]);
         Assert.True(outcome.Closed);
         Assert.Equal(outcome.PatchFolder, outcome.Folder);
+        Assert.Equal(outcome.Boxes, Check("twodigit").Boxes); // 1.10 is newer than 1.9
     }
     [Fact]
     public void LatestVersionDownloadsNothing()
