@@ -130,7 +130,7 @@ namespace onlineUpgrade
         {
             if (_connectionStr == "")
                 setConnectionStr();
-            string currVersion = getStrVersion(Application.ProductVersion.ToString());
+            string currVersion = getStrVersion(Application.ProductVersion);
             //访问数据库
             SqlConnection conn = new SqlConnection(_connectionStr);
             string cmmd = "Select [address] from [freeman_updatePatch] where [productName]=@prodID and oldVersion=@oldVersion and frameworkVersion=@frameworkVersion and lang=@lang";
@@ -257,7 +257,7 @@ namespace onlineUpgrade
                 if (dt.Rows.Count == 0)//该产品在数据库中没有记录
                     return "fail";
 
-                string currVersion = Application.ProductVersion.ToString();
+                string currVersion = Application.ProductVersion;
                 Version currVersionNumber = getVersion(currVersion);
                 Version dbVersionNumber = getVersion(dt.Rows[0]["version"].ToString());
 
@@ -271,7 +271,7 @@ namespace onlineUpgrade
                     if (latestAvailableProdVersion == "null")//该产品在数据库中没有版本记录
                         return "fail";
 
-                    if ((latestAvailableProdVersion) == getStrVersion(dt.Rows[0]["version"].ToString()))//直接升级
+                    if (latestAvailableProdVersion == getStrVersion(dt.Rows[0]["version"].ToString()))//直接升级
                     {
                         MessageBox.Show(_mbxNeedUpdate);
                         string addressStr = returnAddress(currFramework);
@@ -294,7 +294,7 @@ namespace onlineUpgrade
                         //选择是否升级
                         MessageBoxButtons btns = MessageBoxButtons.YesNo;
                         string frameVersion = getCurrFramework(getStrVersion(dt.Rows[0]["version"].ToString()));
-                        if (MessageBox.Show(_mbxSingleVerUpgradeStr1 + frameVersion.ToString()+ _mbxSingleVerUpgradeStr2, "", btns) == DialogResult.Yes)
+                        if (MessageBox.Show(_mbxSingleVerUpgradeStr1 + frameVersion + _mbxSingleVerUpgradeStr2, "", btns) == DialogResult.Yes)
                         {
                             string addressStr = returnAddress(frameVersion);
                             if (addressStr == "null")
@@ -320,7 +320,7 @@ namespace onlineUpgrade
                         //选择是否升级
                         MessageBoxButtons btns = MessageBoxButtons.YesNo;
                         string latestFrameVersion = getCurrFramework(getStrVersion(dt.Rows[0]["version"].ToString()));
-                        if (MessageBox.Show(_mbxMultiVerUpgradeStr1 + latestFrameVersion.ToString() + _mbxMultiVerUpgradeStr2, "", btns) == DialogResult.Yes)
+                        if (MessageBox.Show(_mbxMultiVerUpgradeStr1 + latestFrameVersion + _mbxMultiVerUpgradeStr2, "", btns) == DialogResult.Yes)
                         {
                             string addressStr = returnAddress(latestFrameVersion);
                             if (addressStr == "null")
