@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Net;
 using System.Data.SqlClient;
 using System.Data;
-using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Runtime.Remoting.Messaging;
@@ -31,7 +30,7 @@ namespace onlineUpgrade
         private string _mbxUpdateNoInternet;
         private string _mbxUpdateFailed;
         private string _mbxDownloadUpdatePatchFinished;
-        public fspub_OnlineUpgrade(string prodID, string prodFullName, string lang, bool silentUpgrade, Form mainForm, String[] runUpdate)
+        public fspub_OnlineUpgrade(string prodID, string prodFullName, string lang, bool silentUpgrade, Form mainForm, string[] runUpdate)
         {
             _lang = lang;
             _prodID = prodID;
@@ -68,7 +67,7 @@ namespace onlineUpgrade
                 _mbxDownloadUpdatePatchFinished = "Download upgrade patch completed.Click OK to quit the software and start upgrading.";
             }
             else
-                throw new System.Exception("在线升级模块初始化出错：不支持的语言");
+                throw new Exception("在线升级模块初始化出错：不支持的语言");
         }
         public void startOnlineUpgrade()
         {
@@ -372,7 +371,7 @@ namespace onlineUpgrade
         }
         #endregion
 
-        private void ACStartUpgrade(System.IAsyncResult result)
+        private void ACStartUpgrade(IAsyncResult result)
         {
             AsyncResult ar = (AsyncResult)result;
             DeleDownUpgrade dd = (DeleDownUpgrade)ar.AsyncDelegate;
