@@ -86,29 +86,29 @@ namespace onlineUpgrade
         //产品版本形式为1.2.3.45,返回前两段组成的版本，如1.2
         private Version getVersion(string version)
         {
-            string version1;
+            string majorMinor;
             int index = version.IndexOf('.');
             if (index!=-1)
             {
-                version1 = version.Substring(0, index + 1);
+                majorMinor = version.Substring(0, index + 1);
                 version = version.Substring(index + 1, version.Length - index - 1);
                 index = version.IndexOf('.');
                 if (index != -1)
                 {
                     version = version.Substring(0, index);
-                    version1+=version;
+                    majorMinor+=version;
                 }
                 else
                 {
-                    version1 +=version;
+                    majorMinor +=version;
                 }
 
             }
             else
             {
-                version1 = version;
+                majorMinor = version;
             }
-            return new Version(version1.IndexOf('.') < 0 ? version1 + ".0" : version1);
+            return new Version(majorMinor.IndexOf('.') < 0 ? majorMinor + ".0" : majorMinor);
         }
 
         //返回产品去除后两位的字符版本，如1.0.45 变为1.0
@@ -407,12 +407,12 @@ namespace onlineUpgrade
 
         private string decryptPwd(string encryptedCode)
         {
-            byte[] Keys = ASCIIEncoding.ASCII.GetBytes("CHANGEME");
-            byte[] IVs = ASCIIEncoding.ASCII.GetBytes("CHANGEME");
-            byte[] inputFromByteArray = Convert.FromBase64String(encryptedCode);
+            byte[] key = ASCIIEncoding.ASCII.GetBytes("CHANGEME");
+            byte[] iv = ASCIIEncoding.ASCII.GetBytes("CHANGEME");
+            byte[] encryptedBytes = Convert.FromBase64String(encryptedCode);
             DESCryptoServiceProvider desProvider = new DESCryptoServiceProvider();
-            MemoryStream msDecrypt = new MemoryStream(inputFromByteArray);
-            CryptoStream csDecrypt = new CryptoStream(msDecrypt, desProvider.CreateDecryptor(Keys, IVs), CryptoStreamMode.Read);
+            MemoryStream msDecrypt = new MemoryStream(encryptedBytes);
+            CryptoStream csDecrypt = new CryptoStream(msDecrypt, desProvider.CreateDecryptor(key, iv), CryptoStreamMode.Read);
             StreamReader readerDecrypt = new StreamReader(csDecrypt);
 
             return readerDecrypt.ReadToEnd();
